@@ -1,0 +1,8 @@
+using DuckDB.NET.Data;
+
+namespace Ixralin.Core.Coach
+{
+    // ── Output Model ──────────────────────────────────────────────────────
+
+    public enum Verdict { Strength, Opportunity, Neutral, Insufficient }
+}
