@@ -21,11 +21,6 @@ public sealed record CoachSessionData(
     double? TrailBrakePct,
     double? SteerBusyness);
 
-/// <summary>
-/// Where one metric of this session falls against the cohort; each MetricComparison carries one.
-/// </summary>
-public enum Verdict { Ahead, InLine, Behind }
-
 /// <summary>One metric, this session vs. personal-bests cohort.</summary>
 public sealed record MetricComparison(
     string Key, string Label, double Value, string ValueDisplay,

@@ -513,7 +513,7 @@ public sealed class CoachEngine
                                       $"All four tyres run centre-band hottest (crown spread avg {avgCrown:0.0}°C), but cold pressures are already at the adjustable minimum, so there is no room to drop further.",
                                       "Pressure is not the lever here: with cold pressures already on the floor, the crown heat is structural (camber, track energy, or driving load). Chase it with more negative camber or accept it; do not expect a pressure change to flatten it.",
                                       "Crown-spread over-inflation signature present, but CarSetup cold pressures sit at MinClick on all four corners.",
-                                      confidence: 0.55));
+                                      Confidence: 0.55));
             }
             else
             {
@@ -521,7 +521,7 @@ public sealed class CoachEngine
                                       $"All four tyres run centre-band hottest (crown spread avg {avgCrown:0.0}°C), the classic over-inflation signature.",
                                       "Drop cold pressures a step on all corners until the centre/shoulder temp spread flattens, growing the contact patch.",
                                       "Per-corner tyre-temp crown spread = max(Left,Centre,Right) - min(...); centre hottest on every corner.",
-                                      confidence: 0.7));
+                                      Confidence: 0.7));
             }
         }
 
@@ -536,7 +536,7 @@ public sealed class CoachEngine
                                   $"{CornerNames[hottest]} is both the hottest tyre (avg {avgTemp[hottest]:0.0}°C) and the most-worn ({c.WearRange[hottest]:0.0}% range over the race).",
                                   "Bias setup changes to relieve " + CornerNames[hottest] + ": it is the corner that will define tyre life and pace fade.",
                                   "Limiting corner = corner that is simultaneously hottest (avg L/C/R temp) and most-worn (wear max-min).",
-                                  confidence: 0.65));
+                                  Confidence: 0.65));
         }
         else
         {
@@ -553,7 +553,7 @@ public sealed class CoachEngine
                                   $"No single corner is the limiter this run: heat and wear load different tyres (hottest {CornerNames[hottest]} at {avgTemp[hottest]:0.0}°C, most-worn {CornerNames[mostWorn]} at {c.WearRange[mostWorn]:0.0}% range). The spreads are tight: {tempSpread:0.0}°C hottest-to-coolest tyre and {wearSpread:0.0}% across the wear range, so the car is thermally and wear-balanced across the corners.",
                                   "This is a healthy setup state: with no corner running away on heat or wear, tyre balance is not the limiting factor here, so there is nothing to chase in the tune for a single dominant tyre. The time left on the table is in execution (lines, braking, throttle application), not in the setup.",
                                   "Limiting corner = hottest AND most-worn corner; here they diverge and the corner-to-corner temp and wear spreads are small, i.e. a balanced car.",
-                                  confidence: 0.6));
+                                  Confidence: 0.6));
         }
 
         // 3 — wear balance: front vs rear axle, flagged when axles diverge > 0.5%-pt.
@@ -572,7 +572,7 @@ public sealed class CoachEngine
                                       ? "Front-limited wear: soften front / add mechanical front grip or reduce understeer-inducing entry load so the fronts aren't scrubbing."
                                       : "Rear-limited wear: stabilise the rear (more wing, softer rear, or diff on power) so it isn't sliding and overheating on exit.",
                                   $"Front-vs-rear wear bias from per-corner Tyres Wear range; {hotAxle} axle carries more wear than the {coldAxle}.",
-                                  confidence: 0.6));
+                                  Confidence: 0.6));
         }
 
         // 4 — lateral balance: left vs right average tyre temp (corner gradient).
@@ -586,7 +586,7 @@ public sealed class CoachEngine
                                   $"{hotSide}-side tyres run {Math.Abs(lateralBias):0.0}°C hotter (left {leftAvg:0.0}°C vs right {rightAvg:0.0}°C), reflecting the track's corner balance.",
                                   "Expect the " + hotSide + " side to be the life-limiter on a track that loads it more; account for it in pressures rather than treating both sides identically.",
                                   "Left-vs-right average tyre temperature asymmetry across the four corners.",
-                                  confidence: 0.45));
+                                  Confidence: 0.45));
         }
 
         return advice;

@@ -180,7 +180,7 @@ public static class CorpusComparison
                 vals.Count,
                 CohortBest: null,
                 CohortMedian: null,
-                Rank: null,
+                RankAsc: null,
                 RankOf: 0,
                 Verdict.Insufficient,
                 InsufficientNarrative(shape, label, target));
@@ -300,7 +300,7 @@ public static class CorpusComparison
                 vals.Count,
                 CohortBest: null,
                 CohortMedian: null,
-                Rank: null,
+                RankAsc: null,
                 RankOf: 0,
                 Verdict.Insufficient,
                 InsufficientNarrative(shape, label, target));

@@ -62,7 +62,7 @@ public sealed class DuckDbSessionReader : IDisposable
             SessionTime: raw.GetValueOrDefault("SessionTime", ""),
             SteamId: raw.GetValueOrDefault("SteamID", "0"),
             SchemaVersion: int.TryParse(raw.GetValueOrDefault("Version", "0"), out var v) ? v : 0,
-            CarSetup: raw.GetValueOrDefault("CarSetup", ""));
+            CarSetupJson: raw.GetValueOrDefault("CarSetup", ""));
     }
 
     private IReadOnlyList<ChannelInfo> ReadChannels()
@@ -210,7 +210,7 @@ public sealed class DuckDbSessionReader : IDisposable
         {
             list.Add(new LapTime(
                 LapNumber: Convert.ToInt32(rd.GetValue(1)),
-                StartedAtSeconds: rd.GetDouble(0),
+                EndedAtSeconds: rd.GetDouble(0),
                 DurationSeconds: Convert.ToSingle(rd.GetValue(2))));
         }
         return list;
@@ -256,14 +256,14 @@ public sealed class DuckDbSessionReader : IDisposable
             if (timing is { } t && t == 0f) continue;
             bool isFallback = timing is null;
             // If there is no matching Lap Time, the duration is the gap between markers. For
-            // example, 190.5 - 100.0 gives 90.5 s, flagged as IsFallback.
+            // example, 190.5 - 100.0 gives 90.5 s, flagged as Invalid.
             float dur = (float)(timing ?? (at - raw[i - 1].StartedAt));
             list.Add(new LapDisplay(
                 LapNumber: lapNumber,
                 StartedAtSeconds: raw[i - 1].StartedAt,
                 EndedAtSeconds: at,
                 DurationSeconds: dur,
-                IsFallback: isFallback));
+                Invalid: isFallback));
         }
         return list;
     }
@@ -352,7 +352,7 @@ public sealed class DuckDbSessionReader : IDisposable
             result[ordered[i].LapNumber] = new LapChannelStats(
                 WotPct: n[i] > 0 ? (float)(wot[i]     * 100.0 / n[i]) : (float?)null,
                 BrakePct: n[i] > 0 ? (float)(braking[i] * 100.0 / n[i]) : (float?)null,
-                MinSpeedKph: speedN[i] > 0 && minSpeed[i] != double.MaxValue ? (float)minSpeed[i] : null);
+                VminKmh: speedN[i] > 0 && minSpeed[i] != double.MaxValue ? (float)minSpeed[i] : null);
         }
         return result;
     }

@@ -167,7 +167,7 @@ public static class TuneApplyPlanner
                 Path: file,
                 FileName: fileName,
                 VehicleClass: ReadVehicleClassHeader(file),
-                IsRaceLike: IsRaceFileName(fileName)));
+                IsRace: IsRaceFileName(fileName)));
         }
         return options;
     }

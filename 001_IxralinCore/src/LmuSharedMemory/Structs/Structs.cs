@@ -71,4 +71,66 @@ namespace Ixralin.Core.LmuSharedMemory.Structs
         public double Y;           // up/down
         public double Z;           // forward/backward
     }
+
+    // Only the members this code reads are declared here.
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct SharedMemoryPathData
+    {
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct ApplicationStateV01
+    {
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct ScoringInfoV01
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+        public byte[] TrackName;            // current track name
+        public int Session;                 // current session (10-13 are race sessions)
+        public double CurrentET;            // current time
+        public double EndET;                // ending time
+        public int MaxLaps;                 // maximum laps
+        public int NumVehicles;             // current number of vehicles
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct VehicleScoringInfoV01
+    {
+        public int ID;                      // slot ID
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public byte[] DriverName;           // driver name
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+        public byte[] VehicleName;          // vehicle name
+        public short TotalLaps;             // laps completed
+        public double LastLapTime;          // last lap time, seconds
+        [MarshalAs(UnmanagedType.U1)]
+        public bool IsPlayer;               // the player's vehicle
+        public byte CountLapFlag;           // 0 = lap and time not counted, 1 = lap only, 2 = lap and time
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct TelemInfoV01
+    {
+        public TelemVect3 LocalVel;         // velocity in local vehicle coordinates, m/s
+        public double FilteredThrottle;     // 0.0-1.0
+        public double FilteredBrake;        // 0.0-1.0
+        public double Fuel;                 // litres
+        /// <summary>
+        /// FL, FR, RL, RR, in that order.
+        /// </summary>
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        public TelemWheelV01[] Wheels;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct TelemWheelV01
+    {
+        public double BrakeTemp;            // Celsius
+        public double Pressure;             // kPa
+        public double Wear;                 // fraction of tread left, 1.0 = new
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public double[] TireInnerLayerTemperature;  // Kelvin, left/centre/right
+    }
 }

@@ -1,0 +1,7 @@
+namespace Ixralin.Core.Ingest;
+
+/// <summary>One row of channelsList: a sampled channel, its rate and unit.</summary>
+public sealed record ChannelInfo(string Name, int FrequencyHz, string Unit);
+
+/// <summary>One row of eventsList: a timestamped event table and its unit.</summary>
+public sealed record EventInfo(string Name, string Unit);
