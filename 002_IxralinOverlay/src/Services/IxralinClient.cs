@@ -38,7 +38,12 @@ internal sealed class IxralinClient
     public Guid? RigToken => _id.RigToken;
     public string DisplayName { get; private set; } = "";
 
-    public IxralinClient(RigIdentity id) { _id = id; }
+    public IxralinClient(RigIdentity id)
+    {
+        _id = id;
+        // RemoteLog starts before any client exists; from here on it sends through this one.
+        RemoteLog.Attach(this);
+    }
 
     public async Task<bool> RegisterAsync(AppConfig cfg)
     {
@@ -183,6 +188,14 @@ internal sealed class IxralinClient
             }
         }
         catch (Exception ex) { CrashLog.Write("PostCoachingAsync failed: " + ex.Message); }
+    }
+
+    /// <summary>Sends queued RemoteLog entries. Action `log`, body <c>{ action, entries }</c>.</summary>
+    public async Task<bool> PostLogAsync(IReadOnlyList<object> entries)
+    {
+        var body = JsonSerializer.Serialize(new { action = "log", entries });
+        using var resp = await SendAsync(body);
+        return resp.IsSuccessStatusCode;
     }
 
     public async Task HealStaleSessionsAsync()
@@ -715,7 +728,7 @@ internal sealed class IxralinClient
     /// </summary>
     private async Task<HttpResponseMessage> SendAsync(string body, bool withToken = true)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, IngestUrl)
+        var req = new HttpRequestMessage(HttpMethod.Post, _id.FunctionUrl)
         {
             Content = new StringContent(body, Encoding.UTF8, "application/json")
         };

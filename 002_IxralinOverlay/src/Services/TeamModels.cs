@@ -103,6 +103,22 @@ internal sealed class MyStintRow
     public string? status { get; set; }
 }
 
+/// <summary>
+/// One event from list_events; week-precision events carry window_start instead of slot times.
+/// </summary>
+internal sealed class EventRow
+{
+    public Guid id { get; set; }
+    public string? circuit { get; set; }
+    public string? lmu_track { get; set; }
+    public string? event_kind { get; set; }
+    public string? series { get; set; }
+    public string? race_type { get; set; }
+    public string? date_precision { get; set; }
+    public DateTimeOffset? window_start { get; set; }
+    public List<EventSlotRow> slots { get; set; } = new();
+}
+
 internal sealed class EventSlotRow
 {
     public Guid id { get; set; }
