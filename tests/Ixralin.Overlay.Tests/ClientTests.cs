@@ -51,8 +51,9 @@ public class ClientTests(StandInFixture f)
         var (_, client) = await f.RigAsync("rig-heal");
         var id = (await client.PostSessionAsync(1))!.Value;
         await client.HealStaleSessionsAsync();
-        Assert.NotNull(Assert.Single(await client.RecentSessionsAsync()).ended_at);
-        Assert.Equal(id, f.State.Sessions.Single(s => (Guid)s["id"]! == id)["id"]!.GetValue<Guid>());
+        var row = Assert.Single(await client.RecentSessionsAsync());
+        Assert.Equal(id, row.id);
+        Assert.NotNull(row.ended_at);
     }
 
     [Fact]
