@@ -68,8 +68,14 @@ internal sealed class SessionFile
         Exec(conn, "CREATE TABLE \"Lap\"(ts DOUBLE, value INTEGER)");
         Exec(conn, "CREATE TABLE \"Lap Time\"(ts DOUBLE, value FLOAT)");
         // The first marker opens lap 1 and carries a 0 "Lap Time"; each later marker closes a lap.
-        var lapRows = new List<object[]> { new object[] { Anchor, 0 } };
-        var timeRows = new List<object[]> { new object[] { Anchor, 0f } };
+        // A session without laps has no markers at all.
+        var lapRows = new List<object[]>();
+        var timeRows = new List<object[]>();
+        if (Laps.Count > 0)
+        {
+            lapRows.Add(new object[] { Anchor, 0 });
+            timeRows.Add(new object[] { Anchor, 0f });
+        }
         double t = Anchor;
         for (int i = 0; i < Laps.Count; i++)
         {
