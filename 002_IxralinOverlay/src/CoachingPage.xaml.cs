@@ -16,6 +16,20 @@ internal sealed class CoachGroup
     public CoachGroup(string header, List<CoachItem> cards) { Header = header; Cards = cards; }
 }
 
+// One coached session as a card: what was driven where and when, then its advice.
+internal sealed class CoachItem
+{
+    public string Title { get; }
+    public List<CoachAdviceItem> Advice { get; }
+    public CoachItem(CoachRow r)
+    {
+        var when = r.recording_time_utc is { } t ? t.ToLocalTime().ToString("ddd yyyy-MM-dd HH:mm") : null;
+        Title = string.Join(" · ", new[] { CarModels.Display(r.car), r.track, r.session_type, when }
+            .Where(s => !string.IsNullOrWhiteSpace(s)));
+        Advice = (r.tune_advice ?? new()).Concat(r.driver_advice ?? new()).Select(a => new CoachAdviceItem(a)).ToList();
+    }
+}
+
 internal sealed class TeamItem
 {
     public TeamRow Row { get; }
@@ -242,4 +256,109 @@ internal sealed class CoachAdviceItem
         Why = why.Count > 0 ? "why: " + string.Join("  ·  ", why) : "";
         WhyVisibility = Why.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
+}
+
+// The hub's coaching page: coach cards, teams, stints, events, recent sessions, best laps per
+// track and a team race, each filled from its client call. A failed call leaves its section empty.
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+public partial class CoachingPage : Page
+{
+    private List<string> _racePaths = new();
+    private string _raceTrack = "";
+
+    public CoachingPage()
+    {
+        InitializeComponent();
+    }
+
+    private async void Page_Loaded(object sender, RoutedEventArgs e) => await LoadAsync();
+
+    internal async Task LoadAsync()
+    {
+        var ix = App.Ixralin;
+        CoachGroupList.ItemsSource = await Section(async () => (await ix.CoachingAsync())
+            .GroupBy(r => string.IsNullOrWhiteSpace(r.track) ? "(track)" : r.track)
+            .Select(g => new CoachGroup(g.Key, g.Select(r => new CoachItem(r)).ToList())).ToList());
+        var teams = await Section(async () => (await ix.ListMyTeamsAsync()).Select(t => new TeamItem(t)).ToList());
+        TeamList.ItemsSource = teams;
+        TeamList.SelectedItem = teams.FirstOrDefault(t => t.Id == App.Config.TeamUploadTeamId);
+        UploadCheck.IsChecked = App.Config.TeamUploadEnabled;
+        // One card per race slot, listing the hours this pilot drives in it.
+        StintCardList.ItemsSource = await Section(async () => (await ix.GetMyStintsAsync())
+            .GroupBy(s => (s.race_name, s.slot_starts_at)).Select(g => new MyStintCardRow(g.ToList())).ToList());
+        // OvEventRow needs a week-precision event or an upcoming slot to show.
+        EventList.ItemsSource = await Section(async () => (await ix.ListEventsAsync())
+            .Where(ev => ev.date_precision == "week" || ev.slots.Any(s => s.starts_at > DateTimeOffset.Now))
+            .Select(ev => new OvEventRow(ev)).ToList());
+        SessionList.ItemsSource = await Section(async () => (await ix.RecentSessionsAsync())
+            .Select(s => new OvSessionRow($"{CarModels.Display(s.car)} · {s.track ?? "(track)"}",
+                s.started_at.ToLocalTime().ToString("ddd yyyy-MM-dd HH:mm"))).ToList());
+        TrackBestList.ItemsSource = await Section(async () => (await ix.RecentImportedFilesAsync())
+            .Where(f => f.best_lap_s > 0 && !string.IsNullOrWhiteSpace(f.track))
+            .GroupBy(f => f.track!)
+            .Select(g => new TrackBestItem(g.Key, RaceFormat.Lap(g.Min(f => f.best_lap_s!.Value)))).ToList());
+    }
+
+    private static async Task<List<T>> Section<T>(Func<Task<List<T>>> load)
+    {
+        try { return await load(); }
+        catch (Exception ex)
+        {
+            RemoteLog.Error("coaching-page", ex.Message);
+            return new List<T>();
+        }
+    }
+
+    private async void TeamList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (TeamList.SelectedItem is not TeamItem team) return;
+        // The selected team is the one imported sessions upload to.
+        if (App.Config.TeamUploadTeamId != team.Id)
+        {
+            App.Config.TeamUploadTeamId = team.Id;
+            App.Config.Save();
+        }
+        MemberList.ItemsSource = await Section(async () =>
+            (await App.Ixralin.ListTeamMembersAsync(team.Id)).Select(m => new TeamMemberItem(m)).ToList());
+        RaceCombo.ItemsSource = await Section(() => App.Ixralin.ListTeamRacesAsync(team.Id));
+    }
+
+    private void UploadCheck_Click(object sender, RoutedEventArgs e)
+    {
+        App.Config.TeamUploadEnabled = UploadCheck.IsChecked == true;
+        App.Config.Save();
+    }
+
+    private async void RaceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (TeamList.SelectedItem is not TeamItem team || RaceCombo.SelectedItem is not TeamRaceRow race) return;
+        RaceTraceButton.IsEnabled = false;
+        RaceStatusText.Text = "downloading stints...";
+        TeamRaceReport? report = null;
+        try
+        {
+            // Stint files are cached beside the config, one folder per race.
+            var cache = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(AppConfig.ConfigPath)!, "team-cache", race.race_id.ToString());
+            var paths = new List<string>();
+            foreach (var f in await App.Ixralin.ListTeamFilesAsync(team.Id, race.race_id))
+            {
+                var dest = System.IO.Path.Combine(cache, System.IO.Path.GetFileName(f.file_name ?? f.id + ".duckdb"));
+                if (f.download_url is { } url && await App.Ixralin.DownloadToFileAsync(url, dest)) paths.Add(dest);
+            }
+            report = await Task.Run(() => new TeamRaceAnalyzer().Analyze(paths));
+            _racePaths = paths;
+            _raceTrack = report.Track;
+        }
+        catch (Exception ex) { RemoteLog.Error("team-race", ex.Message); }
+
+        var fastest = report is { Drivers.Count: > 0 } ? report.Drivers.Min(d => d.BestLapS) : 0;
+        StintGrid.ItemsSource = report?.Stints.Select(s => new StintItem(s, "")).ToList();
+        DriverProfileList.ItemsSource = report?.Drivers.Select(d => new DriverProfileItem(d)).ToList();
+        BestLapCompareList.ItemsSource = report?.Drivers.Select(d => new BestLapCompareItem(d, fastest)).ToList();
+        RaceStatusText.Text = report is null ? "" : report.ChainNote;
+        RaceTraceButton.IsEnabled = report is { StintCount: > 0 };
+    }
+
+    private void RaceTrace_Click(object sender, RoutedEventArgs e) =>
+        new LapTraceWindow(_racePaths, _raceTrack) { Owner = Window.GetWindow(this) }.Show();
 }

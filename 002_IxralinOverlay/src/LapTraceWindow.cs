@@ -151,8 +151,8 @@ public partial class LapTraceWindow : Window
                 _units.TryAdd(name, info.Unit);
 
                 var points = reader.ReadChannel(name, info.FrequencyHz)
-                    .Where(p => p.TimeSeconds >= tStart && p.TimeSeconds <= tEnd)
-                    .Select(p => (X: p.TimeSeconds - tStart, Y: (double)p.Value))
+                    .Where(p => p.Time >= tStart && p.Time <= tEnd)
+                    .Select(p => (X: p.Time - tStart, Y: (double)p.Value))
                     .ToList();
                 // A channel with no samples inside the lap is left out of Series. Render and hover
                 // then skip this trace for that channel.

@@ -11,15 +11,15 @@ internal sealed class TuneAdviceRow
         Delta = delta;
         // A negative current value marks a setting missing from the setup file. Such rows can't be
         // ticked or applied.
-        CanApply = r.CurrentValue >= 0;
+        CanApply = r.FromValue >= 0;
         Selected = CanApply;   // auto-select what's actually applicable; unapplyable rows stay informational
         Title = r.FriendlyName;
         // Example: value 5 with label "soft" shows as "5 (soft)"; with no label it shows "5".
-        var cur = string.IsNullOrWhiteSpace(r.CurrentLabel)
-            ? r.CurrentValue.ToString()
-            : $"{r.CurrentValue} ({r.CurrentLabel})";
-        Change = CanApply ? $"{cur} -> {r.NewValue}" : "";
-        Why = r.Reason;
+        var cur = string.IsNullOrWhiteSpace(r.FromLabel)
+            ? r.FromValue.ToString()
+            : $"{r.FromValue} ({r.FromLabel})";
+        Change = CanApply ? $"{cur} -> {r.ToValue}" : "";
+        Why = r.Why;
         Note = CanApply ? "" : "not in this setup file - can't be applied";
         NoteVisibility = Note.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -53,7 +53,7 @@ public partial class TuneAdviceWindow : Window
         {
             // narrow to files that match the driven car (feat 40) - keep showing
             // everything when nothing matches, so the combo is never just empty
-            var forCar = TuneApplyPlanner.FilterForCar(baselines, _car);
+            var forCar = TuneApplyPlanner.FilterForCar(baselines, _car, null);
             var shown = forCar.Count > 0;
             var items = (shown ? forCar : baselines).Select(b => new SetupOption(b)).ToList();
             SetupCombo.ItemsSource = items;
@@ -179,8 +179,8 @@ public partial class TuneAdviceWindow : Window
 
     private void RenderAdvice(CoachingPayload payload, ApplyPlan? plan)
     {
-        // Plans whose status isn't Ok are dropped, which keeps Apply disabled.
-        _plan = plan != null && plan.Status == ApplyStatus.Ok ? plan : null;
+        // Plans whose status isn't Ready are dropped, which keeps Apply disabled.
+        _plan = plan != null && plan.Status == ApplyStatus.Ready ? plan : null;
         _rows = new List<TuneAdviceRow>();
         if (_plan != null && _plan.Deltas.Count > 0)
         {

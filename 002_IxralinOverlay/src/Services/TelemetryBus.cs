@@ -17,7 +17,8 @@ internal sealed record TelemetryFrame(TelemInfoV01 Telem, int Session, double En
 /// Polls LMU's shared-memory map "LMU_Data" in the background and turns each snapshot into events:
 /// on/off track, each on-track frame, and each completed lap of the player. A registered rig also
 /// gets a live session on the server: opened on entering the track, one summary per lap, ended on
-/// leaving the track or when LMU closes. Events are raised on the poll thread.
+/// leaving the track or when LMU closes. Events are raised on the thread that called Start (the
+/// UI thread in the app, so its windows can update their controls), else on the poll thread.
 /// </summary>
 internal sealed class TelemetryBus : IDisposable
 {
@@ -29,6 +30,7 @@ internal sealed class TelemetryBus : IDisposable
     private readonly object _sendGate = new();
     private Task _sending = Task.CompletedTask;
     private CancellationTokenSource? _cts;
+    private SynchronizationContext? _events;
     private int _lastTotalLaps = -1;
     // Touched only inside the serial server-call chain.
     private Guid? _sessionId;
@@ -47,6 +49,7 @@ internal sealed class TelemetryBus : IDisposable
     {
         if (_cts is not null) return;
         _cts = new CancellationTokenSource();
+        _events = SynchronizationContext.Current;
         var token = _cts.Token;
         Send("heal_stale_sessions", () => _client.HealStaleSessionsAsync());
         _ = Task.Run(async () =>
@@ -87,7 +90,7 @@ internal sealed class TelemetryBus : IDisposable
             if (!IsConnected) return;
             IsConnected = false;
             SetOnTrack(false, default, default);
-            LmuClosed?.Invoke();
+            Raise(() => LmuClosed?.Invoke());
             return;
         }
         IsConnected = true;
@@ -111,7 +114,7 @@ internal sealed class TelemetryBus : IDisposable
             var lap = new CompletedLap(me.TotalLaps, (float)me.LastLapTime, me.CountLapFlag != 2, (float)telem.Fuel);
             var summary = _lap.Snapshot(Guid.Empty, lap.LapNumber, lap.LapTimeS, lap.Invalidated);
             _lap.Reset();
-            LapCompleted?.Invoke(lap);
+            Raise(() => LapCompleted?.Invoke(lap));
             Send("post_lap", async () =>
             {
                 if (_sessionId is not { } id) return;
@@ -121,7 +124,8 @@ internal sealed class TelemetryBus : IDisposable
         }
         _lastTotalLaps = me.TotalLaps;
         _lap.Add(telem);
-        Updated?.Invoke(new TelemetryFrame(telem, scoring.Session, scoring.EndET, scoring.CurrentET, scoring.MaxLaps));
+        var frame = new TelemetryFrame(telem, scoring.Session, scoring.EndET, scoring.CurrentET, scoring.MaxLaps);
+        Raise(() => Updated?.Invoke(frame));
     }
 
     private void SetOnTrack(bool onTrack, ScoringInfoV01 scoring, VehicleScoringInfoV01 player)
@@ -148,7 +152,13 @@ internal sealed class TelemetryBus : IDisposable
                 await _client.PatchSessionEndedAsync(id);
             });
         }
-        OnTrackChanged?.Invoke(onTrack);
+        Raise(() => OnTrackChanged?.Invoke(onTrack));
+    }
+
+    private void Raise(Action raise)
+    {
+        if (_events is { } context) context.Post(_ => raise(), null);
+        else raise();
     }
 
     /// <summary>Queues a server call behind the earlier ones, off the poll thread; failures are logged.</summary>
