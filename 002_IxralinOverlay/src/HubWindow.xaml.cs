@@ -124,9 +124,6 @@ public partial class HubWindow : Window
         App.ApplyOverlayVisibility();
     }
 
-    // Positioning counts only while the hub is active, so a focus change re-applies it.
-    private void Window_ActiveChanged(object? sender, EventArgs e) => App.ApplyOverlayVisibility();
-
     // ---- sessions ---------------------------------------------------------------------------
 
     /// <summary>Shows what the wizard saved and (re)starts the watcher on the telemetry folder.</summary>
