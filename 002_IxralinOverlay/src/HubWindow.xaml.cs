@@ -151,7 +151,7 @@ public partial class HubWindow : Window
     private string? SettingsRoot()
     {
         if (_telemetryFolder is null) return null;
-        var root = Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(_telemetryFolder))!, "player", "Settings");
+        var root = Path.Combine(LmuTelemetryLocator.PlayerFolder(_telemetryFolder), "Settings");
         return Directory.Exists(root) ? root : null;
     }
 

@@ -61,6 +61,10 @@ internal static class LmuTelemetryLocator
         return null;
     }
 
+    /// <summary>LMU's UserData/player folder, beside the given UserData/Telemetry folder.</summary>
+    public static string PlayerFolder(string telemetryFolder) =>
+        Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(telemetryFolder))!, "player");
+
     private static IEnumerable<string> CandidateGameRoots()
     {
         // Stops the same folder from being checked twice when a Steam library matches a drive-root

@@ -16,7 +16,7 @@ internal static class SettingsScan
             var telemetry = AppConfig.Load().TelemetryFolder;
             if (string.IsNullOrWhiteSpace(telemetry)) telemetry = LmuTelemetryLocator.Resolve();
             if (string.IsNullOrWhiteSpace(telemetry)) return;
-            var path = Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(telemetry))!, "player", "player.json");
+            var path = Path.Combine(LmuTelemetryLocator.PlayerFolder(telemetry), "player.json");
             if (!File.Exists(path)) return;
 
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
