@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Ixralin.Core.LmuSharedMemory.Structs;
 using Ixralin.Core.Results;
 using Ixralin.Core.Telemetry;
@@ -94,5 +95,26 @@ public class ResultsAndLiveTests
         Assert.Null(empty.TireTempFlAvg);
         Assert.Null(empty.BrakeTempFlPeak);
         Assert.Null(empty.FuelLUsed);
+    }
+
+    [Fact]
+    public void Shared_memory_structs_marshal_to_LMUs_native_layout()
+    {
+        static int Off<T>(string field) => (int)Marshal.OffsetOf<T>(field);
+        Assert.Equal(
+            new[] { 260, 1888, 584, 548, 260, 1300, 332, 126832, 196356, 324820 },
+            new[] { Marshal.SizeOf<TelemWheelV01>(), Marshal.SizeOf<TelemInfoV01>(), Marshal.SizeOf<VehicleScoringInfoV01>(),
+                    Marshal.SizeOf<ScoringInfoV01>(), Marshal.SizeOf<ApplicationStateV01>(), Marshal.SizeOf<SharedMemoryPathData>(),
+                    Marshal.SizeOf<SharedMemoryGeneric>(), Marshal.SizeOf<SharedMemoryScoringData>(),
+                    Marshal.SizeOf<SharedMemoryTelemetryData>(), Marshal.SizeOf<SharedMemoryObjectOut>() });
+        Assert.Equal(
+            new[] { 24, 120, 152, 212, 184, 420, 428, 524, 848, 4, 36, 100, 168, 196, 506, 64, 68, 76, 84, 104, 332, 1632, 128464, 560, 61296, 4 },
+            new[] { Off<TelemWheelV01>("BrakeTemp"), Off<TelemWheelV01>("Pressure"), Off<TelemWheelV01>("Wear"), Off<TelemWheelV01>("TireInnerLayerTemperature"),
+                    Off<TelemInfoV01>("LocalVel"), Off<TelemInfoV01>("FilteredThrottle"), Off<TelemInfoV01>("FilteredBrake"), Off<TelemInfoV01>("Fuel"), Off<TelemInfoV01>("Wheels"),
+                    Off<VehicleScoringInfoV01>("DriverName"), Off<VehicleScoringInfoV01>("VehicleName"), Off<VehicleScoringInfoV01>("TotalLaps"),
+                    Off<VehicleScoringInfoV01>("LastLapTime"), Off<VehicleScoringInfoV01>("IsPlayer"), Off<VehicleScoringInfoV01>("CountLapFlag"),
+                    Off<ScoringInfoV01>("Session"), Off<ScoringInfoV01>("CurrentET"), Off<ScoringInfoV01>("EndET"), Off<ScoringInfoV01>("MaxLaps"), Off<ScoringInfoV01>("NumVehicles"),
+                    Off<SharedMemoryObjectOut>("Paths"), Off<SharedMemoryObjectOut>("Scoring"), Off<SharedMemoryObjectOut>("Telemetry"),
+                    Off<SharedMemoryScoringData>("VehScoringInfo"), Off<SharedMemoryScoringData>("ScoringStream"), Off<SharedMemoryTelemetryData>("TelemInfo") });
     }
 }
