@@ -46,14 +46,20 @@ public class CoachingTests
     public void Analyze_with_balanced_tyres_names_no_limiter_and_flags_off_pace_laps()
     {
         using var dir = new TempDir();
-        var s = new SessionFile { TyreTemps = (85f, 84f, 85f), WearRate = new[] { 0.008f, 0.010f, 0.008f, 0.009f } };
+        var s = new SessionFile { TyreTemps = (85f, 84f, 85f), WearRate = new[] { 0.008f, 0.0088f, 0.008f, 0.0084f } };
         s.Laps.Add((101.0, true));  // over 10 % off the best: a conditions change
         var r = new CoachEngine().Analyze(s.Write(dir.File("balanced.duckdb")));
 
         // FR is coolest but most worn, so no single limiter; the centre is not hottest, so no pressure advice.
         Assert.Equal(new[] { "Limiting Corner" }, r.TuneAdvice.Select(a => a.Area));
         Assert.StartsWith("No single corner is the limiter", r.TuneAdvice[0].Observation);
+        Assert.Contains("The spreads are tight", r.TuneAdvice[0].Observation);
         Assert.Contains("1 off-pace clean lap(s)", r.DriverAdvice[0].Observation);
+
+        // The same split with FR wearing far faster is not a balanced car.
+        s.WearRate = new[] { 0.008f, 0.020f, 0.008f, 0.0084f };
+        var wide = new CoachEngine().Analyze(s.Write(dir.File("wide.duckdb")));
+        Assert.Contains("The spreads are wide", wide.TuneAdvice[0].Observation);
     }
 
     [Fact]

@@ -63,8 +63,8 @@ internal sealed class SessionFile
         Exec(conn, "CREATE TABLE metadata(key VARCHAR, value VARCHAR)");
         Append(conn, "metadata", Metadata.Select(kv => new object[] { kv.Key, kv.Value }));
 
-        Exec(conn, "CREATE TABLE eventsList(eventName VARCHAR, unit VARCHAR)");
-        Append(conn, "eventsList", new[] { new object[] { "Lap", "" }, new object[] { "Lap Time", "s" } });
+        Exec(conn, "CREATE TABLE eventsList(eventName VARCHAR, ofType VARCHAR)");
+        Append(conn, "eventsList", new[] { new object[] { "Lap", "int" }, new object[] { "Lap Time", "float" } });
         Exec(conn, "CREATE TABLE \"Lap\"(ts DOUBLE, value INTEGER)");
         Exec(conn, "CREATE TABLE \"Lap Time\"(ts DOUBLE, value FLOAT)");
         // The first marker opens lap 1 and carries a 0 "Lap Time"; each later marker closes a lap.

@@ -18,7 +18,7 @@ public class SessionReaderTests
         Assert.Contains("VM_REAR_WING", r.Metadata.CarSetupJson);
         Assert.Equal("Brake Pos", r.Channels[0].Name);
         Assert.Contains(new ChannelInfo("Steering Pos", 100, "deg"), r.Channels);
-        Assert.Equal(new[] { new EventInfo("Lap", ""), new EventInfo("Lap Time", "s") }, r.Events);
+        Assert.Equal(new[] { new EventInfo("Lap", ""), new EventInfo("Lap Time", "") }, r.Events);
 
         var steer = r.ReadChannel("Steering Pos", 100).Take(26).ToList();
         Assert.Equal(0.25, steer[25].Time, 9);

@@ -32,7 +32,7 @@ public class SetupFileTests
         Assert.Equal(new[] { "GENERAL", "CONTROLS", "SUSPENSION", "REARWING", "FRONTLEFT", "FRONTRIGHT", "REARLEFT", "REARRIGHT" },
             f.Sections.Select(s => s.Name));
         Assert.Equal(14, f.FindSetting("PressureSetting")!.Value);
-        Assert.Equal(" 5", f.FindSetting("AntilockBrakeSystemMapSetting ", "controls")!.Comment);
+        Assert.Equal(" 5", f.FindSetting("AntilockBrakeSystemMapSetting", "controls")!.Comment);
         Assert.Null(f.FindSetting("Notes"));
         Assert.Null(f.FindSetting("PressureSetting", "GENERAL"));
 

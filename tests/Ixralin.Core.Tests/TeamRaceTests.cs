@@ -38,13 +38,15 @@ public class TeamRaceTests
         Assert.Equal(90.3, s1.CleanMeanS, 3);
         // 0.03 l/s over 362.75 s of samples; the 40 l refuel adds nothing to the burn.
         Assert.Equal(10.88, s1.FuelUsedL, 1);
-        // 0.012 %/s to the last lap end (361.2 s) spread over the 6.05 min recording.
-        Assert.Equal(0.012 * 361.2 / (3628 / 10.0 / 60), s1.FlWearPctPerMin, 2);
+        // 0.012 %/s up to the last lap end, not spread over the longer recording.
+        Assert.Equal(0.012 * 60, s1.FlWearPctPerMin, 2);
         Assert.Equal(86.0, s1.FlTempAvgC, 3);
         Assert.True(report.SetupDivergence);
         Assert.StartsWith("2 distinct CarSetups across 3 stints", report.SetupNote);
         Assert.Equal(new[] { ("Ana", "raw speed, high tire load"), ("Ben", "tire saver") },
             report.Drivers.Select(d => (d.Driver, d.Style)));
+        // Ana's clean pace is the mean of her two stints (90.3 s and 90.7 s).
+        Assert.Equal(90.5, report.Drivers[0].CleanMeanS, 3);
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public class TunePlanTests
     private static string SettingsRoot(TempDir dir)
     {
         var spa = Directory.CreateDirectory(dir.File("Settings/Spa")).FullName;
-        File.WriteAllText(Path.Combine(spa, "Lynx Q.svm"), SetupFileTests.Svm);
+        File.WriteAllText(Path.Combine(spa, "Lynx Q rain.svm"), SetupFileTests.Svm);
         File.WriteAllText(Path.Combine(spa, "Lynx_R.svm"), SetupFileTests.Svm.Replace("RWSetting=7", "RWSetting=9"));
         File.WriteAllText(Path.Combine(spa, "Oreca race.svm"), "VehicleClassSetting=\"LMP2 Oreca\"\n[REARWING]\nRWSetting=3\n");
         File.WriteAllText(Path.Combine(spa, "old_coach.svm"), SetupFileTests.Svm);
@@ -70,13 +70,13 @@ public class TunePlanTests
         Assert.Null(TuneApplyPlanner.ResolveBaseline(root, "Spa", "Generic GT3 Team", null));
 
         var all = TuneApplyPlanner.ListBaselines(root, "Spa");
-        Assert.Equal(new[] { "Lynx Q.svm", "Lynx_R.svm", "Oreca race.svm", "noclass.svm" }, all.Select(b => b.FileName).Order(StringComparer.Ordinal));
+        Assert.Equal(new[] { "Lynx Q rain.svm", "Lynx_R.svm", "Oreca race.svm", "noclass.svm" }, all.Select(b => b.FileName).Order(StringComparer.Ordinal));
         Assert.True(all.Single(b => b.FileName == "Oreca race.svm").IsRace);
-        Assert.False(all.Single(b => b.FileName == "Lynx Q.svm").IsRace);
+        Assert.False(all.Single(b => b.FileName == "Lynx Q rain.svm").IsRace);
         Assert.Null(all.Single(b => b.FileName == "noclass.svm").VehicleClass);
         Assert.Empty(TuneApplyPlanner.ListBaselines(root, "Monza"));
 
-        Assert.Equal(new[] { "Lynx Q.svm", "Lynx_R.svm" },
+        Assert.Equal(new[] { "Lynx Q rain.svm", "Lynx_R.svm" },
             TuneApplyPlanner.FilterForCar(all, "Iron Lynx 2024 #60:WEC", "GT3").Select(b => b.FileName).Order());
         Assert.Empty(TuneApplyPlanner.FilterForCar(all, "Some GT3", null));
     }
@@ -130,7 +130,7 @@ public class TunePlanTests
         Assert.Equal(new DocketRow("FRONTLEFT", "PressureSetting", "Tyre pressure FL", 14, "145 kPa", 13, plan.Deltas[0].Reason), docket[0]);
         Assert.Equal(("Front anti-roll bar", 6, "P6", 5), (docket[3].FriendlyName, docket[3].FromValue, docket[3].FromLabel, docket[3].ToValue));
 
-        var other = Path.Combine(root, "Spa", "Lynx Q.svm");
+        var other = Path.Combine(root, "Spa", "Lynx Q rain.svm");
         var overridden = TunePlanBuilder.ForSession(path, root, other);
         Assert.Equal((other, plan.OutputSvmPath), (overridden.BaselineSvmPath, overridden.OutputSvmPath));
         Assert.Throws<ArgumentException>(() => TunePlanBuilder.ForSession(path, " "));

@@ -545,14 +545,21 @@ public sealed class CoachEngine
             // on already-read fields, not new session reads.
             int coolest = MinIndex(avgTemp);
             int leastWorn = MinIndex(c.WearRange);
-            // These spreads describe the wording of the balanced case; no threshold here checks
-            // that they are actually small.
+            // The balanced wording needs small spreads, judged by the same limits as the lateral
+            // (3 °C) and wear-balance (0.5 %-pt) checks below.
             double tempSpread = avgTemp[hottest] - avgTemp[coolest];
             double wearSpread = c.WearRange[mostWorn] - c.WearRange[leastWorn];
+            bool tight = tempSpread <= 3.0 && wearSpread <= 0.5;
             advice.Add(new Advice("Limiting Corner",
-                                  $"No single corner is the limiter this run: heat and wear load different tyres (hottest {CornerNames[hottest]} at {avgTemp[hottest]:0.0}°C, most-worn {CornerNames[mostWorn]} at {c.WearRange[mostWorn]:0.0}% range). The spreads are tight: {tempSpread:0.0}°C hottest-to-coolest tyre and {wearSpread:0.0}% across the wear range, so the car is thermally and wear-balanced across the corners.",
-                                  "This is a healthy setup state: with no corner running away on heat or wear, tyre balance is not the limiting factor here, so there is nothing to chase in the tune for a single dominant tyre. The time left on the table is in execution (lines, braking, throttle application), not in the setup.",
-                                  "Limiting corner = hottest AND most-worn corner; here they diverge and the corner-to-corner temp and wear spreads are small, i.e. a balanced car.",
+                                  $"No single corner is the limiter this run: heat and wear load different tyres (hottest {CornerNames[hottest]} at {avgTemp[hottest]:0.0}°C, most-worn {CornerNames[mostWorn]} at {c.WearRange[mostWorn]:0.0}% range). " + (tight
+                                      ? $"The spreads are tight: {tempSpread:0.0}°C hottest-to-coolest tyre and {wearSpread:0.0}% across the wear range, so the car is thermally and wear-balanced across the corners."
+                                      : $"The spreads are wide: {tempSpread:0.0}°C hottest-to-coolest tyre and {wearSpread:0.0}% across the wear range, so the car is not balanced across the corners."),
+                                  tight
+                                      ? "This is a healthy setup state: with no corner running away on heat or wear, tyre balance is not the limiting factor here, so there is nothing to chase in the tune for a single dominant tyre. The time left on the table is in execution (lines, braking, throttle application), not in the setup."
+                                      : "Treat heat and wear as two separate problems: cool " + CornerNames[hottest] + " and relieve the wear on " + CornerNames[mostWorn] + ", one change at a time.",
+                                  tight
+                                      ? "Limiting corner = hottest AND most-worn corner; here they diverge and the corner-to-corner temp and wear spreads are small, i.e. a balanced car."
+                                      : "Limiting corner = hottest AND most-worn corner; here they diverge and the corner-to-corner temp or wear spread is large.",
                                   Confidence: 0.6));
         }
 

@@ -65,10 +65,10 @@ public sealed class TeamRaceAnalyzer
                 lastIdx = Math.Clamp(lastIdx, 0, wear.Count - 1);
                 var startFl = wear[0].Item2;
                 var endFl = wear[lastIdx].Item2;
-                // Start and end front-left wear values are divided by the whole recording length,
-                // not by the time to the last lap end. Example: 100 → 88 over 60 min gives 0.2 per
-                // minute.
-                flWearPctPerMin = durationMin > 0 ? (startFl - endFl) / durationMin : 0;
+                // The front-left wear lost up to the last lap end is divided by the time to that
+                // sample. Example: 100 → 88 over the first 60 min gives 0.2 per minute.
+                var wearMin = lastIdx / (double)WearHz / 60d;
+                flWearPctPerMin = wearMin > 0 ? (startFl - endFl) / wearMin : 0;
             }
             else
             {
@@ -186,7 +186,8 @@ public sealed class TeamRaceAnalyzer
             {
                 Driver = g.Key,
                 BestLapS = g.Min(s => s.BestLapS),
-                CleanMeanS = g.Min(s => s.CleanMeanS),
+                // The mean of the stints' clean paces; a stint without one (0) is left out.
+                CleanMeanS = g.Select(s => s.CleanMeanS).Where(m => m > 0).DefaultIfEmpty().Average(),
                 ConsistencySd = g.Average(s => s.ConsistencySd),
                 FlWearPctPerMin = g.Average(s => s.FlWearPctPerMin),
                 FlTempAvgC = g.Average(s => s.FlTempAvgC),

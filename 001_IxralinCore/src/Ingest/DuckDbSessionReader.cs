@@ -87,13 +87,14 @@ public sealed class DuckDbSessionReader : IDisposable
     {
         var list = new List<EventInfo>();
         using var cmd = _conn.CreateCommand();
-        cmd.CommandText = "SELECT eventName, unit FROM eventsList ORDER BY eventName";
+        // eventsList has no unit column, so every event's Unit is empty.
+        cmd.CommandText = "SELECT eventName FROM eventsList ORDER BY eventName";
         using var rd = cmd.ExecuteReader();
         while (rd.Read())
         {
             list.Add(new EventInfo(
                 Name: rd.GetString(0),
-                Unit: rd.IsDBNull(1) ? "" : rd.GetString(1)));
+                Unit: ""));
         }
         return list;
     }

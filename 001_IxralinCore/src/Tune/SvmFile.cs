@@ -165,7 +165,8 @@ public sealed class SvmFile
             return new SvmSetting(null, 0, null, raw);
         }
 
-        string name = raw.Substring(0, eq);
+        // Blanks around the name are not part of it, so "  Name = 5" is found as "Name".
+        string name = raw.Substring(0, eq).Trim();
         string rhs = raw.Substring(eq + 1);
         string valueText = rhs;
         string? comment = null;

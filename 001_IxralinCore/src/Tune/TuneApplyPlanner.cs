@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Ixralin.Core.Ingest;
 
 namespace Ixralin.Core.Tune;
@@ -295,16 +296,16 @@ public static class TuneApplyPlanner
         return null;
     }
 
-    // " R" with the leading space keeps a plain "R" inside a word from reading as a race file.
+    // " R" or "_R" counts only as a word of its own, so an "R" inside a word, or a word such as
+    // "rain" or "Road", does not read as a race file.
     private static bool IsRaceFileName(string fileName) =>
-        fileName.Contains(" R", StringComparison.OrdinalIgnoreCase)
-        || fileName.Contains("_R", StringComparison.OrdinalIgnoreCase)
+        Regex.IsMatch(fileName, @"[ _]R(?![a-z])", RegexOptions.IgnoreCase)
         || fileName.Contains("race", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// This is stricter than IsRaceFileName: "_R" must be followed by "_" or end the name, while
-    /// the picker flag also accepts " R" and "_R" anywhere. The same file can therefore be
-    /// race-like in the list but not in the tie-break.
+    /// the picker flag also accepts " R", and "_R" followed by anything but a letter. The same
+    /// file can therefore be race-like in the list but not in the tie-break.
     /// </summary>
     private static bool LooksLikeRaceFile(string path) =>
         Path.GetFileNameWithoutExtension(path) is { } n && (n.Contains("_R_", StringComparison.OrdinalIgnoreCase)
