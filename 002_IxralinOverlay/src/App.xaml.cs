@@ -209,7 +209,7 @@ public partial class App : Application
             bool ingame = (Bus.IsConnected && Bus.IsOnTrack) || positioning;
             SetShown(a._strip, Config.ShowStrip && ingame);
             SetShown(a._tires, Config.ShowTireGrid && ingame);
-            SetShown(a._laps, Config.ShowLapChart);
+            SetShown(a._laps, Config.ShowLapChart && (Bus.IsConnected || positioning));
         }
         finally { _applyingVisibility = false; }
     }

@@ -201,11 +201,14 @@ public partial class TuneAdviceWindow : Window
         }
         if (_rows.Count == 0)
         {
-            // The "no setup file" wording needs both no usable plan and no file selected. Every
-            // other empty result gets the "no changes" wording.
+            // The "no setup file" wording needs both no usable plan and no file selected; a picked
+            // file without a usable plan says the plan failed. Every other empty result gets the
+            // "no changes" wording.
             extra.Insert(0, _plan == null && SetupCombo.SelectedItem is not SetupOption
                 ? "advice posted to your coach card. nothing can be applied without a setup file."
-                : "advice posted to your coach card. no changes recommended for this setup - this session's tyre signals don't call for a setup move.");
+                : _plan == null
+                    ? $"advice posted to your coach card. no changes could be planned for this setup ({plan?.Status.ToString() ?? "no settings folder"}), so nothing can be applied."
+                    : "advice posted to your coach card. no changes recommended for this setup - this session's tyre signals don't call for a setup move.");
         }
         if (extra.Count > 0)
         {

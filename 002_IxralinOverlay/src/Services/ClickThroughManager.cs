@@ -54,8 +54,9 @@ internal sealed class ClickThroughManager
     /// </summary>
     public void Register(Window w)
     {
-        // Windows are never removed; every later toggle walks the whole list.
+        // A closed window has no handle to restyle, so it leaves the list when it closes.
         _windows.Add(w);
+        w.Closed += (_, _) => _windows.Remove(w);
         if (w.IsLoaded)
         {
             Apply(w, _clickThrough);

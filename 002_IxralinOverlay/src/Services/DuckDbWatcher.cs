@@ -56,9 +56,11 @@ internal sealed class DuckDbWatcher : IDisposable
     {
         foreach (var file in Directory.EnumerateFiles(folder, "*.duckdb"))
         {
-            // Pre-check only. TryIngest re-checks under the gate, so a file reported by both the
-            // scan and an event is ingested once.
-            if (_processed.Contains(file)) continue;
+            // Pre-check only, under the gate as watcher events add to the set. TryIngest re-checks
+            // under the gate, so a file reported by both the scan and an event is ingested once.
+            await _ingestGate.WaitAsync();
+            try { if (_processed.Contains(file)) continue; }
+            finally { _ingestGate.Release(); }
             await TryIngest(file);
         }
     }
@@ -178,9 +180,9 @@ internal sealed class DuckDbWatcher : IDisposable
                     new { file = Path.GetFileName(path) }); }
             catch { }
 
-            // DuckDB's IOException on a half-written file is the common
-            // case. Retry up to 5x at 60s intervals before giving up.
-            if (ex is IOException)
+            // A locked or half-written file is the common case: an IOException, or DuckDB's own
+            // exception when it opens the file. Retry up to 5x at 60s intervals before giving up.
+            if (ex is IOException or DuckDBException)
             {
                 // The retry count is per path and never reset, so a file gets at most 5 delayed
                 // retries over the life of the watcher.
