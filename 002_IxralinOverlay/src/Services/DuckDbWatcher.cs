@@ -180,8 +180,9 @@ internal sealed class DuckDbWatcher : IDisposable
                     new { file = Path.GetFileName(path) }); }
             catch { }
 
-            // A locked or half-written file is the common case: an IOException, or DuckDB's own
-            // exception when it opens the file. Retry up to 5x at 60s intervals before giving up.
+            // A locked or half-written file is the common case: an IOException, or the
+            // DuckDBException that DuckDB throws for both. Retry up to 5x at 60s intervals before
+            // giving up.
             if (ex is IOException or DuckDBException)
             {
                 // The retry count is per path and never reset, so a file gets at most 5 delayed
