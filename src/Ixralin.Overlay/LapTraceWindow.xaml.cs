@@ -191,7 +191,7 @@ public partial class LapTraceWindow : Window
         double maxX = 0;
         double maxY = 0;
         var negative = new List<string>();
-        bool sign = channel == "Ground Speed";
+        bool isSpeed = channel == "Ground Speed";
 
         for (int i = 0; i < _candidates.Count; i++)
         {
@@ -201,7 +201,7 @@ public partial class LapTraceWindow : Window
                 continue;
             }
             // Negative values are checked only for speed. Throttle and brake are never flagged.
-            bool hasNegative = sign && s.Y.Any(v => v < 0);
+            bool hasNegative = isSpeed && s.Y.Any(v => v < 0);
             if (hasNegative)
             {
                 negative.Add(trace.Car);

@@ -54,15 +54,15 @@ public partial class TuneAdviceWindow : Window
             // narrow to files that match the driven car (feat 40) - keep showing
             // everything when nothing matches, so the combo is never just empty
             var forCar = TuneApplyPlanner.FilterForCar(baselines, _car, null);
-            var shown = forCar.Count > 0;
-            var items = (shown ? forCar : baselines).Select(b => new SetupOption(b)).ToList();
+            var matchedCar = forCar.Count > 0;
+            var items = (matchedCar ? forCar : baselines).Select(b => new SetupOption(b)).ToList();
             SetupCombo.ItemsSource = items;
             // Pick order is the last-used name, then the first race setup, then the first item.
             // items[0] exists because one of the two lists shown is non-empty.
             SetupCombo.SelectedItem = items.FirstOrDefault(i => NameMatches(i, lastUsed))
                 ?? items.FirstOrDefault(i => i.Option.IsRace)
                 ?? items[0];
-            SetupHint.Text = (shown ? "setups for " + _car + " at this track. " : "no setup matched " + _car + ", showing all setups for this track. ")
+            SetupHint.Text = (matchedCar ? "setups for " + _car + " at this track. " : "no setup matched " + _car + ", showing all setups for this track. ")
                 + "applying writes a new \"<setup> ixralin.svm\" copy; the original is never changed.";
         }
         else

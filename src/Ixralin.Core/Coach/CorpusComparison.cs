@@ -374,22 +374,22 @@ public static class CorpusComparison
         List<CoachSessionData> fallback,
         Func<CoachSessionData, double?> sel)
     {
-        var highFirst = primary.Where(s => sel(s).HasValue).ToList();
-        if (highFirst.Count >= 2)
+        var primaryWithValue = primary.Where(s => sel(s).HasValue).ToList();
+        if (primaryWithValue.Count >= 2)
         {
-            return (highFirst, false);
+            return (primaryWithValue, false);
         }
 
-        var deep = fallback.Where(s => sel(s).HasValue).ToList();
-        if (deep.Count >= 2)
+        var fallbackWithValue = fallback.Where(s => sel(s).HasValue).ToList();
+        if (fallbackWithValue.Count >= 2)
         {
-            return (deep, true);
+            return (fallbackWithValue, true);
         }
 
         // With fewer than two values in both lists, the larger one is still returned so the
         // insufficient result reports the most history seen. A tie keeps the primary list and
         // reports no fallback.
-        return deep.Count > highFirst.Count ? (deep, true) : (highFirst, false);
+        return fallbackWithValue.Count > primaryWithValue.Count ? (fallbackWithValue, true) : (primaryWithValue, false);
     }
 
     private static void AddCrossCarHighlight(CoachSessionData target, IReadOnlyList<CoachSessionData> corpus, List<string> highlights)

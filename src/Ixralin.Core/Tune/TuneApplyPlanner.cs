@@ -50,10 +50,10 @@ public static class TuneApplyPlanner
         // Loose containment fallback: folder "Qatar" vs track "Lusail International Circuit" etc.
         // Also consider a settings-root scan so a never-seen track still lands in its folder when one
         // matches by name.
-        var norm = cl(trackName);
+        var norm = NormalizeName(trackName);
         foreach (var (k, v) in TrackFolderMap)
         {
-            var kn = cl(k);
+            var kn = NormalizeName(k);
             // Containment runs both ways on normalized strings, and the first map entry that
             // matches wins. Map enumeration order decides which folder is returned when several
             // keys overlap.
@@ -68,7 +68,7 @@ public static class TuneApplyPlanner
             foreach (var dir in Directory.EnumerateDirectories(settingsRoot))
             {
                 var name = Path.GetFileName(dir);
-                var nn = cl(name);
+                var nn = NormalizeName(name);
                 // Names shorter than 4 normalized characters are skipped, because a short name
                 // would be contained in too many track names.
                 if (nn.Length < 4) continue; // too short to distinguish safely
@@ -318,7 +318,7 @@ public static class TuneApplyPlanner
     private static IReadOnlySet<string> Tokenize(string s) => CarTokenMatcher.Tokenize(s);
 
     /// <summary>Delegates to <see cref="CarTokenMatcher.Normalize"/> for track-name and folder-scan matching.</summary>
-    internal static string cl(string s) => CarTokenMatcher.Normalize(s);
+    internal static string NormalizeName(string s) => CarTokenMatcher.Normalize(s);
 
     private static string Sanitize(string name)
     {

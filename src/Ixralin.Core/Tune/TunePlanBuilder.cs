@@ -216,13 +216,13 @@ public static class TunePlanBuilder
         }
 
         // build an empty plan first to locate the baseline, then compose against it.
-        ApplyPlan plan0 = TuneApplyPlanner.BuildPlan(duckDbPath, settingsRoot, Array.Empty<TuneDelta>());
-        SvmFile? baselineScratch = plan0.BaselineSvmPath is not null
-            ? SvmFile.Load(plan0.BaselineSvmPath)
+        ApplyPlan plan = TuneApplyPlanner.BuildPlan(duckDbPath, settingsRoot, Array.Empty<TuneDelta>());
+        SvmFile? baseline = plan.BaselineSvmPath is not null
+            ? SvmFile.Load(plan.BaselineSvmPath)
             : null;
-        IReadOnlyList<TuneDelta> deltas0 = ComposeDeltas(signals, baselineScratch);
+        IReadOnlyList<TuneDelta> composed = ComposeDeltas(signals, baseline);
         // Only Deltas is replaced; the baseline path and other plan fields stay as the planner
         // located them.
-        return plan0 with { Deltas = deltas0 };
+        return plan with { Deltas = composed };
     }
 }
