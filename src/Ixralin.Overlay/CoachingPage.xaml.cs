@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using Ixralin.Core;
 using Ixralin.Core.Coach;
 using Ixralin.Overlay.Services;
-using ScottPlot;
-using ScottPlot.TickGenerators;
 
 namespace Ixralin.Overlay;
 
@@ -98,8 +95,7 @@ internal sealed class OvEventRow
         // Week-precision events have no fixed slot times, so only the week is shown.
         if (e.date_precision == "week")
         {
-            var raceDate = e.window_start;
-            when = raceDate is { } d ? $"week of {d:MMM d} - times TBA" : "week TBA";
+            when = e.window_start is { } d ? $"week of {d:MMM d} - times TBA" : "week TBA";
         }
         else
         {

@@ -1,9 +1,7 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using DuckDB.NET.Data;
 using Ixralin.Core.Ingest;
-using Ixralin.Core.Telemetry;
 
 namespace Ixralin.Core.Coach;
 
@@ -99,10 +97,10 @@ public sealed class CoachEngine
         var setupPressures = ReadCarSetupPressures(setupDoc);
         // Each setting returns (-1, 0, 0) when the setup blob or its key is missing, so the values
         // are still reported when tyre telemetry is absent.
-        var (bb, bbMin, bbMax) = ReadCarSetupSetting(setupDoc, "VM_BRAKE_BALANCE");
+        var (bb, bbMin, bbMax) = ReadCarSetupSetting(setupDoc, Tune.BrakeBiasDeltaRule.CarSetupKey);
         var (f, fMin, fMax) = ReadCarSetupSetting(setupDoc, Tune.ArbDeltaRule.CarSetupKey(Tune.Arb.Front));
         var (r, rMin, rMax) = ReadCarSetupSetting(setupDoc, Tune.ArbDeltaRule.CarSetupKey(Tune.Arb.Rear));
-        var (wing, wingMin, wingMax) = ReadCarSetupSetting(setupDoc, "VM_REAR_WING");
+        var (wing, wingMin, wingMax) = ReadCarSetupSetting(setupDoc, Tune.WingDeltaRule.CarSetupKey);
 
         // With no tyre data the row is invalid but still carries the setup pressures and settings
         // read above.

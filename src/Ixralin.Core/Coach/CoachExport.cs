@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Serialization;
@@ -111,20 +110,10 @@ public static class CoachExport
 
     var fileName = Path.GetFileName(duckDbPath);
 
-    // Driver advice is copied field by field, the same mapping as ToDto.
-    var driverAdvice = result.DriverAdvice.Select(a => new CoachingPayload.AdviceDto
-    {
-      Area = a.Area,
-      Observation = a.Observation,
-      Recommendation = a.Recommendation,
-      Basis = a.Basis,
-      Confidence = a.Confidence,
-    }).ToList();
-
     // Status is always "analyzed" here; a null return is the only other outcome.
     return new CoachingPayload
     {
-      SessionFile = Path.GetFileName(duckDbPath),
+      SessionFile = fileName,
       Track = result.TrackName,
       Car = result.CarName,
       SessionType = result.SessionType,
@@ -142,17 +131,17 @@ public static class CoachExport
         TrailBrakePct = sig.TrailBrakePct.Mean,
         PeakLatG = sig.PeakLatG.Mean,
         BrakePeak = sig.BrakePeak.Mean,
-        BrakeOnsetSlopeCv = sig.BrakeOnsetSlope?.CvPct,
-        ThrottleAppSlopeCv = sig.ThrottleAppSlope?.CvPct,
-        SteerBusynessCv = sig.SteerBusyness?.CvPct,
-        TrailBrakePctCv = sig.TrailBrakePct?.CvPct,
-        PeakLatGCv = sig.PeakLatG?.CvPct,
-        BrakePeakCv = sig.BrakePeak?.CvPct,
+        BrakeOnsetSlopeCv = sig.BrakeOnsetSlope.CvPct,
+        ThrottleAppSlopeCv = sig.ThrottleAppSlope.CvPct,
+        SteerBusynessCv = sig.SteerBusyness.CvPct,
+        TrailBrakePctCv = sig.TrailBrakePct.CvPct,
+        PeakLatGCv = sig.PeakLatG.CvPct,
+        BrakePeakCv = sig.BrakePeak.CvPct,
       },
       TuneAdvice = includeTuneAdvice
         ? result.TuneAdvice.Select(ToDto).ToList()
         : null,
-      DriverAdvice = driverAdvice,
+      DriverAdvice = result.DriverAdvice.Select(ToDto).ToList(),
       Status = "analyzed",
     };
   }

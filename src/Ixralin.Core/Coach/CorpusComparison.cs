@@ -85,7 +85,7 @@ public static class CorpusComparison
                 "invalidated_laps",
                 "invalidated laps",
                 invalidated,
-                s => s.InvalidatedLaps.HasValue ? s.InvalidatedLaps.Value : null,
+                s => s.InvalidatedLaps,
                 lowerBetter: true,
                 Count,
                 cohortType,
@@ -311,7 +311,7 @@ public static class CorpusComparison
         var medStr = fmt(median);
         // Undirected metrics always take the style fallback, so this note is fixed rather than
         // passed in.
-        var tail = usedFallback ? " (mixed tracks)" : "";
+        var tail = usedFallback ? $" ({StyleFallbackNote})" : "";
 
         string narrative;
         // Style metrics have no better direction. They never rank or return Strength or
@@ -474,7 +474,7 @@ public static class CorpusComparison
 
         if (sameCarTrack.Count >= 2)
         {
-            return $"compared against {sameCarTrack.Count} prior {target.Car} runs at {target.Track} (mixed session types)";
+            return $"compared against {sameCarTrack.Count} prior {target.Car} runs at {target.Track} ({PerfFallbackNote})";
         }
 
         return $"first {kind} run here in this car; nothing to compare against yet";

@@ -1,5 +1,3 @@
-using DuckDB.NET.Data;
-
 namespace Ixralin.Core.Coach
 {
     // ── Output Model ──────────────────────────────────────────────────────

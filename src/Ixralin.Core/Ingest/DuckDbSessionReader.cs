@@ -351,8 +351,8 @@ public sealed class DuckDbSessionReader : IDisposable
             // Results are keyed by lap number, so a repeated lap number keeps the stats of the lap
             // that ends later.
             result[ordered[i].LapNumber] = new LapChannelStats(
-                WotPct: n[i] > 0 ? (float)(wot[i]     * 100.0 / n[i]) : (float?)null,
-                BrakePct: n[i] > 0 ? (float)(braking[i] * 100.0 / n[i]) : (float?)null,
+                WotPct: n[i] > 0 ? (float)(wot[i]     * 100.0 / n[i]) : null,
+                BrakePct: n[i] > 0 ? (float)(braking[i] * 100.0 / n[i]) : null,
                 VminKmh: speedN[i] > 0 && minSpeed[i] != double.MaxValue ? (float)minSpeed[i] : null);
         }
         return result;

@@ -113,10 +113,10 @@ public sealed class LapAccumulator {
     public LapSummary Snapshot(Guid sessionId, int lapNum, float lapTime, bool invalidated) {
         // Averages are null with no samples, while the rate fields below divide by at least 1 and
         // so report 0 instead.
-        float? Avg(double sum) => _n == 0 ? (float?)null : (float)(sum / _n);
+        float? Avg(double sum) => _n == 0 ? null : (float)(sum / _n);
         // A peak equal to the sentinel means no reading was taken, which yields null rather than a
         // huge negative number.
-        float? Peak(double v)  => v == double.MinValue ? (float?)null : (float)v;
+        float? Peak(double v)  => v == double.MinValue ? null : (float)v;
         // Guards the percentage and mean fields against division by zero on an empty lap.
         int div = Math.Max(1, _n);
         return new LapSummary {

@@ -33,13 +33,12 @@ public static class SvmWriter
                     $"Delta target '{d.SettingName}'{(d.Section is null ? "" : $" in section '{d.Section}'")} not found in setup.");
             }
 
-            SvmSetting target = setting;
             // Read before replacing because ReplaceValue changes the same object.
-            int oldValue = target.Value;
+            int oldValue = setting.Value;
             file.ReplaceValue(d.SettingName, d.NewValue, d.Section);
             // Without a section on the delta, the owning section is looked up by reference so the
             // report still names where the value lived.
-            applied.Add(new AppliedDelta(d.Section ?? FindContainingSection(file, target) ?? "?", d.SettingName, oldValue, d.NewValue, d.Reason));
+            applied.Add(new AppliedDelta(d.Section ?? FindContainingSection(file, setting) ?? "?", d.SettingName, oldValue, d.NewValue, d.Reason));
         }
 
         file.Save(outputPath);

@@ -63,7 +63,7 @@ public static class TuneDocket
     private static string FriendlyName(string settingName, string? section)
     {
         // PressureSetting is already corner-resolved by the time it has a section.
-        if (settingName == "PressureSetting")
+        if (settingName == CornerMap.PressureSetting)
         {
             // Section lookup ignores case, so "FrontLeft" and "FRONTLEFT" both give "Tyre pressure
             // FL"; an unknown or null section falls back to the bare name.

@@ -42,7 +42,7 @@ public static class TunePlanBuilder
         if (signals.CrownHigh && signals.CornerPressures.Count > 0)
         {
             // current = the baseline corner value where present, else the session's.
-            List<CornerPressure> pressures = signals.CornerPressures.Select(p => p with { ClickValue = state.SessionClick("PressureSetting", CornerMap.SvmSection(p.Corner), p.ClickValue) }).ToList();
+            List<CornerPressure> pressures = signals.CornerPressures.Select(p => p with { ClickValue = state.SessionClick(CornerMap.PressureSetting, CornerMap.SvmSection(p.Corner), p.ClickValue) }).ToList();
             // Each corner carries its own baseline section, so a corner that is already at its
             // pressure floor is skipped without blocking the others.
             state.Merge(PressureDeltaRule.DropAllPressure(
@@ -62,7 +62,7 @@ public static class TunePlanBuilder
             // Rules run in a fixed order and Merge keeps the first delta for a setting, so this
             // front-bar change outranks the limiting-corner rule (rule 5) for the same bar.
             state.Merge(ArbDeltaRule.Adjust(
-                Arb.Front, state.SessionClick(ArbDeltaRule.SvmSetting(Arb.Front), "SUSPENSION", signals.FrontArbClick), clicks: -1,
+                Arb.Front, state.SessionClick(ArbDeltaRule.SvmSetting(Arb.Front), ArbDeltaRule.Section, signals.FrontArbClick), clicks: -1,
                 signals.FrontArbMin, signals.FrontArbMax,
                 $"your fronts wore {signals.FrontWearBiasPct:F1} percentage points faster than " +
                 $"the rears this session. a softer front bar lets the car roll onto the full " +
@@ -76,7 +76,7 @@ public static class TunePlanBuilder
         {
             // increase r = shift braking rearward away from the front tyres
             state.Merge(BrakeBiasDeltaRule.Adjust(
-                state.SessionClick("RearBrakeSetting", "CONTROLS", signals.BrakeBiasClick), clicks: 1,
+                state.SessionClick(BrakeBiasDeltaRule.Setting, BrakeBiasDeltaRule.Section, signals.BrakeBiasClick), clicks: 1,
                 signals.BrakeBiasMin, signals.BrakeBiasMax,
                 $"your fronts wore {signals.FrontWearBiasPct:F1} percentage points faster than " +
                 $"the rears this session. braking is the biggest front-tyre load, so moving one " +
@@ -106,9 +106,8 @@ public static class TunePlanBuilder
             }
             if (IsAdjustable(signals.RearArbMin, signals.RearArbMax))
             {
-                Arb rearSide = Arb.Rear;
                 state.Merge(ArbDeltaRule.Adjust(
-                    rearSide, state.SessionClick(ArbDeltaRule.SvmSetting(rearSide), "SUSPENSION", signals.RearArbClick),
+                    Arb.Rear, state.SessionClick(ArbDeltaRule.SvmSetting(Arb.Rear), ArbDeltaRule.Section, signals.RearArbClick),
                     clicks: -1, signals.RearArbMin, signals.RearArbMax,
                     $"your rears wore {rearWear:F1} percentage points faster than the fronts " +
                     $"this session. a softer rear bar spreads the load across both rear tyres " +
@@ -135,7 +134,7 @@ public static class TunePlanBuilder
                 // When rule 2 or rule 4a already softened this bar, Merge drops this delta, so a
                 // bar never moves two clicks in one plan.
                 state.Merge(ArbDeltaRule.Adjust(
-                    side, state.SessionClick(ArbDeltaRule.SvmSetting(side), "SUSPENSION", currentClick), clicks: -1, minC, maxC,
+                    side, state.SessionClick(ArbDeltaRule.SvmSetting(side), ArbDeltaRule.Section, currentClick), clicks: -1, minC, maxC,
                     $"{signals.LimitingCorner} was your limiting corner: hottest AND most worn, so " +
                     $"it gives up first. a stiff {(frontCorner ? "front" : "rear")} bar makes the outside " +
                     $"tyre carry the lateral load on one shoulder; one click softer lets the car " +

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Data;
 using System.Runtime.Versioning;
 using DuckDB.NET.Data;
 
@@ -237,9 +236,7 @@ internal sealed class DuckDbWatcher : IDisposable
         {
             if (!_ixralin.Registered) return;
             if (!_config.TeamUploadEnabled) return;
-            Guid teamId;
-            if (_config.TeamUploadTeamId is not Guid g || g == Guid.Empty) return;
-            teamId = g;
+            if (_config.TeamUploadTeamId is not Guid teamId || teamId == Guid.Empty) return;
             if (summary.LapCount <= 0) return;
             // Files over 500 MiB (524,288,000 bytes) and files with no laps are never uploaded to
             // the team.
@@ -343,7 +340,7 @@ internal sealed class DuckDbWatcher : IDisposable
             using var reader = lapCmd.ExecuteReader();
             if (reader.Read())
             {
-                summary.BestLapS         = reader.IsDBNull(0) ? (float?)null : reader.GetFloat(0);
+                summary.BestLapS         = reader.IsDBNull(0) ? null : reader.GetFloat(0);
                 // COUNT returns a 64-bit value, which is narrowed to int here.
                 summary.LapCount         = reader.IsDBNull(1) ? 0     : (int)reader.GetInt64(1);
                 summary.InvalidatedCount = reader.IsDBNull(2) ? 0     : (int)reader.GetInt64(2);

@@ -1,5 +1,3 @@
-using Ixralin.Core;
-
 namespace Ixralin.Overlay.Services;
 
 /// <summary>

@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.Runtime.Versioning;
-using System.Text.Json;
-using Ixralin.Core;
 using Velopack;
 using Velopack.Sources;
 
