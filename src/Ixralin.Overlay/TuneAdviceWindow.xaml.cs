@@ -8,7 +8,7 @@ using Ixralin.Overlay.Services;
 namespace Ixralin.Overlay;
 
 /// <summary>
-/// feat 36 - the whole tune-advice flow, self-contained: open it, point it at a
+/// The whole tune-advice flow, self-contained: open it, point it at a
 /// setup (dropdown of .svm files for the track's folders; plain entry box when
 /// no files are readable), get advice (posts it to the card + previews the
 /// planned changes - nothing writes to the game until you ask), then apply.
@@ -51,7 +51,7 @@ public partial class TuneAdviceWindow : Window
         var baselines = ListSetupFiles();
         if (baselines.Count > 0)
         {
-            // narrow to files that match the driven car (feat 40) - keep showing
+            // narrow to files that match the driven car - keep showing
             // everything when nothing matches, so the combo is never just empty
             var forCar = TuneApplyPlanner.FilterForCar(baselines, _car, null);
             var matchedCar = forCar.Count > 0;

@@ -1,8 +1,8 @@
 namespace Ixralin.Core.Coach;
 
 /// <summary>
-/// Translates an iRacing livery/team name to the car model a mechanic
-/// would actually call it. iRacing's <c>CarScreenName</c> is the team /
+/// Translates an LMU livery/team name to the car model a mechanic
+/// would actually call it. LMU's <c>CarScreenName</c> is the team /
 /// livery (e.g. "Iron Lynx 2024 #60:WEC") while the real car is the
 /// Lamborghini Huracán LMGT3 Evo2, so the coach message shows the model
 /// and keeps the livery just for recognition — and the car- and

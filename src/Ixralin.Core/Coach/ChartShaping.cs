@@ -3,18 +3,18 @@ using System.Globalization;
 namespace Ixralin.Core.Coach;
 
 /// <summary>
-/// Pure chart-DATA shaping (the graphical layer). Audit finding #3 made safe: this is
+/// Pure chart-DATA shaping (the graphical layer). This is
 /// <b>server-side, data-only</b> — no browser dependency. The app companion (Speed Coach)
 /// hands these shaped series/bars to its web tier to render with open-source D3;
-/// <c>ixralin.Core</c> never touches the DOM (CHOICE.md: no headless-browser library).
+/// <c>Ixralin.Core</c> never touches the DOM (no headless-browser library).
 /// All chart vocabulary reuses existing <b>LIVE</b> metrics — no new signal.
 /// </summary>
 public static class ChartShaping
 {
     /// <summary>
     /// <b>Pace trend</b>: this exact session's best lap plotted over time against the SAME
-    /// car+track across the corpus (so pace across versions/sessions is comparable — the
-    /// "explain version impact" idea #2 foresaw). Ordered by when, then session_file.
+    /// car+track across the corpus (so pace across versions/sessions is comparable). Ordered by
+    /// when, then session_file.
     /// Returns null when there are fewer than 2 analysable sessions — no trend to draw.
     /// Mirrors <c>_chart_pace_trend</c>.
     /// </summary>

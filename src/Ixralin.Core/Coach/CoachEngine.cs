@@ -6,10 +6,10 @@ using Ixralin.Core.Ingest;
 namespace Ixralin.Core.Coach;
 
 /// <summary>
-/// Deterministic coaching layer (v0.5.11+): turns a recorded session into concrete tune-tuning and
+/// Deterministic coaching layer: turns a recorded session into concrete setup-tuning and
 /// driver/repeatability advice. Pure DuckDB analysis that reports engineering advice; nothing here
-/// changes the car or the game. v0.5.14: tyre read/analyse only;
-/// advice is reported, not applied (ixralin-core.md §13).
+/// changes the car or the game. Tyre data is read and analysed only;
+/// advice is reported, not applied.
 ///
 /// Tyre-data: LMU logs tyre CARCASS temp/pressure/wear per corner, not a tread curve, so all signals
 /// are cross-corner derivations (spreads between L/C/R, the wear range, neighbouring-axle gradients),
@@ -17,7 +17,7 @@ namespace Ixralin.Core.Coach;
 /// </summary>
 public sealed class CoachEngine
 {
-    // ---- smoothed-rate parameters (reproduced byte-identical from the v0.3 proof query) ----
+    // ---- smoothed-rate parameters (reproduced byte-identical from the proof query) ----
     private const string BrakeCh = "Brake Pos";
     private const string ThrottleCh = "Throttle Pos";
     private const string SteerCh = "Steering Pos";
@@ -79,10 +79,10 @@ public sealed class CoachEngine
     }
 
     /// <summary>
-    /// The raw per-session tuning signals (v0.5.22), for a cross-session trend view. Reuses the exact
+    /// The raw per-session tuning signals, for a cross-session trend view. Reuses the exact
     /// same channel reads as <see cref="Analyze"/> — these are its inputs, not re-derived differently;
-    /// <c>Valid == false</c> when the in-proc telemetry channels are absent. Reads and reports, never
-    /// applies.
+    /// <c>CrownHigh == false</c>, with no bias or limiting corner, when the in-proc tyre channels are
+    /// absent. Reads and reports, never applies.
     /// </summary>
     public TuneSignals AnalyzeTune(string duckDbPath)
     {
@@ -121,7 +121,7 @@ public sealed class CoachEngine
             bb, bbMin, bbMax, f, fMin, fMax, r, rMin, rMax, wing, wingMin, wingMax);
     }
 
-    /// <summary>Parses the session's per-car CarSetup blob (v0.5.23 migration). Null when the blob is
+    /// <summary>Parses the session's per-car CarSetup blob. Null when the blob is
     /// empty or malformed JSON — readers fall back to the "no setup data" value rather than throwing.</summary>
     private static JsonDocument? ParseCarSetup(string? carSetupJson)
     {
@@ -148,10 +148,9 @@ public sealed class CoachEngine
 
     /// <summary>
     /// The actual pressure the driver/preset ran per corner, read straight out of the session's own
-    /// per-car CarSetup blob (v0.5.23 migration — replaces the old TyrePressureSetup table) for
-    /// checking a low-pressure recommendation against what was really used: the setup's raw click
-    /// (<c>value</c>), the corner's adjustable range (<c>minValue</c>..<c>maxValue</c>), AND its
-    /// human label (<c>stringValue</c>, the game's own presentation of the click, e.g.
+    /// per-car CarSetup blob for checking a low-pressure recommendation against what was really
+    /// used: the setup's raw click (<c>value</c>), the corner's adjustable range
+    /// (<c>minValue</c>..<c>maxValue</c>), AND its human label (<c>stringValue</c>, the game's own presentation of the click, e.g.
     /// "22.1 psi"). Empty when any corner can't be read — the same "insufficient, not wrong"
     /// treatment as every other missing/zero channel in this class. FL, FR, RL, RR in a fixed order.
     /// </summary>
@@ -184,7 +183,7 @@ public sealed class CoachEngine
     /// <summary>
     /// Builds two temp tables over the proof-query source of truth: the clean laps (<c>claps</c>) AND
     /// the representatives used for fingerprinting (<c>rlaps</c>, clean &amp; within 3 % of best).
-    /// Mirrors the validated v0.3 query shape exactly.
+    /// Mirrors the validated proof-query shape exactly.
     /// </summary>
     private static void BuildLapTables(DuckDBConnection conn)
     {
@@ -214,7 +213,7 @@ public sealed class CoachEngine
     private List<PerLap> ReadPerLapMetrics(DuckDBConnection conn)
     {
         // Per-lap metrics for representative laps only. Sample grids are BrakeHz=50, ThrottleHz=50,
-        // SteerHz=100, LatGHz=10 (from the v0.3 proof query); steer-rate is the busyness proxy.
+        // SteerHz=100, LatGHz=10 (from the proof query); steer-rate is the busyness proxy.
         var sql = $"""
             WITH brake AS (SELECT (row_number() OVER () - 1) AS i, value AS v FROM "{BrakeCh}"),
                  thr   AS (SELECT (row_number() OVER () - 1) AS i, value AS v FROM "{ThrottleCh}"),
@@ -375,10 +374,10 @@ public sealed class CoachEngine
         return Math.Sqrt(v.Sum(x => (x - mean) * (x - mean)) / (v.Count - 1));
     }
 
-    // ---- tyre tune read (v0.5.14: read + report only, never apply) -------
+    // ---- tyre tune read (read + report only, never apply) -------
 
     /// <summary>
-    /// Reads the per-corner tyre telemetry used for the v0.5.14 tune heuristics. Returns null when
+    /// Reads the per-corner tyre telemetry used for the tune heuristics. Returns null when
     /// the in-proc tyre channels are absent/empty (LMU recording setting unchecked), switching the
     /// coach to a single "Insufficient Data" signal.
     /// </summary>
@@ -442,7 +441,7 @@ public sealed class CoachEngine
 
     /// <summary>
     /// Crown spread (max-min across the centre and the shoulder temps per corner) and the per-corner
-    /// "centre hottest" flag — computed once (v0.5.22) rather than re-derived inline by each reader
+    /// "centre hottest" flag — computed once rather than re-derived inline by each reader
     /// (BuildTuneAdvice's over-inflation advice, AnalyzeTune's TuneSignals row). Caller already
     /// verified <paramref name="c"/> is non-null.
     /// </summary>
@@ -494,8 +493,8 @@ public sealed class CoachEngine
         var avgTemp = m.AvgTemp;
 
         // 1 — tyre pressures. The over-inflation signature is the classic: max-min gap inside the
-        // tyre (crown spread) is large AND the CENTRE band is hottest on every corner (v0.5.11
-        // threshold). v0.5.32: also check whether the session's existing cold pressures are at the
+        // tyre (crown spread) is large AND the CENTRE band is hottest on every corner.
+        // Also check whether the session's existing cold pressures are at the
         // adjustable floor — if they are, recommending "drop a step" is unactionable, so swap to a
         // reframe naming the real cause.
         if (IsCrownHigh(m))
@@ -538,7 +537,7 @@ public sealed class CoachEngine
         }
         else
         {
-            // v0.5.29: when no single corner is both the hottest and the most worn, name the balanced
+            // When no single corner is both the hottest and the most worn, name the balanced
             // state explicitly with the hottest-to-coolest and wear spreads. MinIndex here is arithmetic
             // on already-read fields, not new session reads.
             int coolest = MinIndex(avgTemp);
@@ -605,7 +604,7 @@ public sealed class CoachEngine
 
         // repeatability — the gap between the representative-lap mean (laps within 3 % of best, the same
         // laps DriverSignature is built from; falls back to the clean-lap mean when absent) and the best
-        // lap, as seconds and as % of best, thresholded at 1.5 %. v0.5.29: also require at most one
+        // lap, as seconds and as % of best, thresholded at 1.5 %, also requiring at most one
         // invalidated lap, so a "best" the driver didn't reliably finish doesn't read as tight.
         // Off-pace clean laps (over 10 % slower) are disclosed as a conditions change.
         double repMean = repMeanS > 0 ? repMeanS : s.CleanMeanS;
@@ -633,7 +632,7 @@ public sealed class CoachEngine
         advice.Add(new Advice("Repeatability", repWording, repNext,
                               $"best vs representative-lap mean gap (consistent-condition laps within 3% of best) + invalidated lap count.", conf));
 
-        // style fingerprint — the platform-invariant input signature (ixralin-core.md §13 driver model adaptation).
+        // style fingerprint — the platform-invariant input signature.
         bool committed = s.SteerBusyness.CvPct < 15 && s.PeakLatG.CvPct < 8 && s.TrailBrakePct.CvPct < 15;
         string styleWording = $"Style fingerprint: {s.TrailBrakePct.Mean:0.0}% trail-braking, " +
                                $"{s.PeakLatG.Mean:0.00}g peak lateral, steer-busyness {s.SteerBusyness.Mean:0.0} " +
@@ -655,7 +654,7 @@ public sealed class CoachEngine
         return idx;
     }
 
-    private static int MinIndex(double[] a) // v0.5.29: argmin, used for the tight-spread-no-limiter framing
+    private static int MinIndex(double[] a) // argmin, used for the tight-spread-no-limiter framing
     {
         int idx = 0;
         for (int i = 1; i < a.Length; i++)
@@ -686,12 +685,12 @@ public sealed class CoachEngine
                                double SteerRateRms, double TrailBrakePct, double PeakLatG);
 
     /// <summary>
-    /// Per-corner tuning signals for a single session, consumed by the v0.5.14 tune-advice heuristics.
+    /// Per-corner tuning signals for a single session, consumed by the tune-advice heuristics.
     /// </summary>
     private sealed record CornerTuneData(double[] AvgPressure, double[] TempLeft, double[] TempCentre, double[] TempRight, double[] WearRange);
 
     /// <summary>
-    /// Per-corner measured signals derived once from <see cref="CornerTuneData"/> (v0.5.22) rather than
+    /// Per-corner measured signals derived once from <see cref="CornerTuneData"/> rather than
     /// each reader re-deriving temperature spreads / wear hotspots inline.
     /// </summary>
     private sealed record CornerMetrics(bool[] CentreHottest, double[] CrownSpread, double[] AvgTemp,

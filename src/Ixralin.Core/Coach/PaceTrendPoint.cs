@@ -1,7 +1,7 @@
 namespace Ixralin.Core.Coach;
 
 /// <summary>
-/// v0.5.4 (c) — one point on the <c>/pace-trend</c> 5-session max-line chart.
+/// One point on the <c>/pace-trend</c> 5-session max-line chart.
 /// </summary>
 public sealed record PaceTrendPoint(
     string         SessionFile,
@@ -10,19 +10,19 @@ public sealed record PaceTrendPoint(
     bool           IsTarget);
 
 /// <summary>
-/// v0.5.4 (c) — ordered series of pace-trend points plus the target's
-/// 0-based index for UI emphasis. -1 when the target wasn't in the truck's
-/// max-session selection.
+/// Ordered series of pace-trend points plus the target's
+/// 0-based index for UI emphasis. -1 when the target wasn't in the
+/// series.
 /// </summary>
 public sealed record PaceTrendSeries(
     IReadOnlyList<PaceTrendPoint> Points,
     int                            TargetIndex);
 
 /// <summary>
-/// v0.5.50 — one bar in the <c>/consistency-quality</c> cohort signature
-/// chart. Each bar renders the target's own value next to a fleet cohort's
+/// One bar in the <c>/consistency-quality</c> cohort signature
+/// chart. Each bar renders the target's own value next to a cohort's
 /// median, plus the cohort size so the UI can suppress bars with too-small
-/// samples (rule-of-thumb N&lt;10 fleet-wide; TruckW&lt;3; SessionTz&lt;5).
+/// samples.
 /// </summary>
 /// <param name="Key">Stable identifier (e.g. <c>corner_avg_s</c>, <c>corner_worst_s</c>, <c>steer_pl</c>).</param>
 /// <param name="Label">Human-readable axis label ("avg corner time", "worst corner time", "steering path").</param>

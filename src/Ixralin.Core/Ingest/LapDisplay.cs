@@ -1,7 +1,7 @@
 namespace Ixralin.Core.Ingest;
 
 /// <summary>
-/// v0.5.40: UI-side lap shape — what the Lap detail/Lap compare pages render.
+/// UI-side lap shape — what the Lap detail/Lap compare pages render.
 /// Crossing-loader returns <see cref="ComputedLap"/>; this is the same row
 /// enriched with the per-lap channel aggregations the UI prints today.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Ixralin.Core.Telemetry;
 
 /// <summary>
-/// Session metadata extracted from .ibt file headers.
+/// Session metadata read from the session file's metadata table.
 /// Contains driver info, car details, track info, and session conditions.
 /// </summary>
 /// <param name="DriverName">Driver's in-game name.</param>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Ixralin.Core.Tune;
 
 /// <summary>
-/// Builds the consolidated apply draw - the one list that runs from your current
+/// Builds the consolidated apply docket - the one list that runs from your current
 /// baseline setup to the proposed one. It is not a post-session advice sheet: it
 /// is the single place that says what is about to change before anything is
 /// written.

@@ -34,11 +34,11 @@ internal sealed class AppConfig
     [JsonPropertyName("results_processed")]
     public List<string> ResultsProcessed { get; set; } = new();
 
-    /// <summary>feat 36 - setup file last applied per car+track context (key "car|track") - pre-selects the browser.</summary>
+    /// <summary>setup file last applied per car+track context (key "car|track") - pre-selects the browser.</summary>
     [JsonPropertyName("setup_names")]
     public Dictionary<string, string> SetupNames { get; set; } = new();
 
-    /// <summary>thrd 36 - journalist race-vs-quali overrides: session file -> "race" | "quali".</summary>
+    /// <summary>race-vs-quali overrides: session file -> "race" | "quali".</summary>
     [JsonPropertyName("race_group_overrides")]
     public Dictionary<string, string> RaceGroupOverrides { get; set; } = new();
 
@@ -63,7 +63,7 @@ internal sealed class AppConfig
     [JsonPropertyName("team_upload_team_id")]
     public Guid? TeamUploadTeamId { get; set; }
 
-    /// <summary>thrd 41 - whether sessions are uploaded to the team.</summary>
+    /// <summary>whether sessions are uploaded to the team.</summary>
     [JsonPropertyName("team_upload_enabled")]
     public bool TeamUploadEnabled { get; set; } = true;
 
@@ -81,7 +81,7 @@ internal sealed class AppConfig
     public string? MirrorFolder { get; set; }
 
     /// <summary>
-    /// One-shot flag (feat 27 phase 3): set once the results reprocess has covered
+    /// One-shot flag: set once the results reprocess has covered
     /// the v2 schema, so startup doesn't rescan every restart.
     /// </summary>
     [JsonPropertyName("results_reprocessed_v2")]
@@ -123,7 +123,7 @@ internal sealed class AppConfig
     [JsonPropertyName("hub_top")]
     public double? HubTop { get; set; }
 
-    /// <summary>feat 28 - label for this rig: the configured name, else IXRALIN_RIG_NAME, else the machine name.</summary>
+    /// <summary>label for this rig: the configured name, else IXRALIN_RIG_NAME, else the machine name.</summary>
     public string ResolvedRigName
     {
         get
@@ -178,7 +178,7 @@ internal sealed class AppConfig
                 var dir = Path.GetDirectoryName(ConfigPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
-                // write to tmp then move-over so a concurrent or repeated save can't leave a half-written config (W001/r031)
+                // write to tmp then move-over so a concurrent or repeated save can't leave a half-written config
                 var tmpPath = ConfigPath + ".tmp";
                 // The temp file sits next to the config, so the move stays on the same volume and
                 // replaces the file in one step.
@@ -189,6 +189,6 @@ internal sealed class AppConfig
         catch (Exception e) { CrashLog.Write("AppConfig.Save failed (" + ConfigPath + "): " + e.Message); }
     }
 
-    // serializes concurrent config writes - Save is called from any UI handler and the upload chain (W001/r031)
+    // serializes concurrent config writes - Save is called from any UI handler and the upload chain
     private static readonly object SaveLock = new();
 }

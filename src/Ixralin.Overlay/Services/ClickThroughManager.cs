@@ -122,7 +122,7 @@ internal sealed class ClickThroughManager
         // EnsureHandle creates the handle if the window doesn't have one yet.
         if (hwnd == IntPtr.Zero) return;
         var ex = GetWindowLong(hwnd, GWL_EXSTYLE);
-        // W005 - always (re)assert WS_EX_LAYERED + TOOLWINDOW so the clear branch below can't drop them
+        // always (re)assert WS_EX_LAYERED + TOOLWINDOW so the clear branch below can't drop them
         ex |= WS_EX_LAYERED | WS_EX_TOOLWINDOW;
         if (clickThrough) ex |= WS_EX_TRANSPARENT;
         else ex &= ~WS_EX_TRANSPARENT;
